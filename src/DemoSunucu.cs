@@ -122,10 +122,10 @@ internal static class DemoSunucu
             return;
         }
         var yerelAna = Lisans.YerelKontrol();
-        Mesaj = yerelAna.Mesaj;
+        Mesaj = yerelAna.message;
         // On a failed local check Mesaj keeps the local check's text and Onay stays false from the
         // reset.
-        if (!yerelAna.Onay) return;
+        if (!yerelAna.ok) return;
         using var key = Registry.CurrentUser.OpenSubKey(TrialKey);
         if (!long.TryParse(key?.GetValue("Start") as string, out var baslangic)) return;
         // The end is the earlier of Start plus 15 days and the server's stored end; for example a

@@ -50,12 +50,12 @@ public partial class Form1 : Form
         statusRegion.Text = "Bölge: " + (settings.Rows.Count > 0
             ? Convert.ToString(settings.Rows[0]["Bolge"]) : "—");
         var licence = Lisans.Kontrol();
-        statusLicense.Text = licence.Valid
-            ? $"Lisans: {licence.RemainingDays} gün kaldı"
+        statusLicense.Text = licence.ok
+            ? $"Lisans: {licence.days} gün kaldı"
             : "Lisans: Geçersiz";
         statusDate.Text = "Tarih: " + DateTime.Now.ToString("dd.MM.yyyy");
         if (aboutOwner is { IsDisposed: false }) aboutOwner.Text = "Lisans sahibi: " + Lisans.LisansSahibi();
-        if (aboutLicense is { IsDisposed: false }) aboutLicense.Text = licence.Description;
+        if (aboutLicense is { IsDisposed: false }) aboutLicense.Text = licence.message;
     }
 
     private void Home()
@@ -497,6 +497,22 @@ public partial class Form1 : Form
                 grid.Columns[i].ReadOnly = true;
         }
         grid.DataBindingComplete += (_, _) => LockKeys();
+        // Pending cell and row edits reach the table before it is changed, saved or left; an edit
+        // that the grid or the table refuses stops the action.
+        bool VerileriHazirla()
+        {
+            try
+            {
+                if (!grid.EndEdit()) return false;
+                BindingContext[data].EndCurrentEdit();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ModernMesaj.Show(ex.Message);
+                return false;
+            }
+        }
 
         bool SaveGrid()
         {
@@ -1099,7 +1115,7 @@ public partial class Form1 : Form
         AboutRow("Program sürümü: 3.0  |  Yayın yılı: 2026");
         AboutRow("Geliştirici: Örnek Yazılım");
         aboutOwner = AboutRow("Lisans sahibi: " + Lisans.LisansSahibi(), true);
-        aboutLicense = AboutRow(Lisans.Kontrol().Description);
+        aboutLicense = AboutRow(Lisans.Kontrol().message);
         AboutRow("İletişim ve Teknik Destek", true);
         AboutRow("Sabit telefon: 0212 555 00 00");
         AboutRow("Cep telefonu / WhatsApp: 0555 000 00 00");
@@ -1165,7 +1181,7 @@ public partial class Form1 : Form
                 var licence = Lisans.Kontrol();
                 Clipboard.SetText("GALNETEC İMO PROJE V3.0\nCihaz kodu: " + Lisans.Cihaz()
                     + "\nLisans sahibi: " + Lisans.LisansSahibi()
-                    + "\nLisans: " + (licence.Valid ? $"{licence.RemainingDays} gün kaldı" : "Geçersiz"));
+                    + "\nLisans: " + (licence.ok ? $"{licence.days} gün kaldı" : "Geçersiz"));
                 ModernMesaj.Show(this, "Destek bilgileri panoya kopyalandı.", "Bilgilendirme");
             }
             catch (Exception ex)
