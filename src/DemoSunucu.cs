@@ -230,7 +230,7 @@ internal static class DemoSunucu
                 && onceki <= DateTime.UtcNow.Ticks)
                 customer["local_demo_start"] = new DateTimeOffset(onceki, TimeSpan.Zero).ToUnixTimeSeconds();
             using var content = new StringContent(JsonSerializer.Serialize(customer), Encoding.UTF8, "application/json");
-            using var response = await Http.PostAsync("https://license.example/musteri_api.php", content);
+            using var response = await Http.PostAsync(Sunucu.Adres("https://license.example/musteri_api.php"), content);
             // Rate limiting (429) and server errors (500 and above) are treated like being
             // offline.
             if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests || (int)response.StatusCode >= 500)

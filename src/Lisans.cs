@@ -59,8 +59,9 @@ internal static class Lisans
 
     internal static string ManuelKod()
     {
-        using RegistryKey anahtar = Registry.CurrentUser.CreateSubKey(Key);
-        return anahtar.GetValue("License") as string ?? "";
+        // Read-only, so that a caller's open writable key stays usable under Mono's registry.
+        using RegistryKey? anahtar = Registry.CurrentUser.OpenSubKey(Key);
+        return anahtar?.GetValue("License") as string ?? "";
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ static class LisansIslemleri
             request_id = MusteriKimligi.KayitNo()
         });
         using StringContent content = new(body, Encoding.UTF8, "application/json");
-        using HttpResponseMessage response = await Client.PostAsync("https://license.example/windows_renewal_api.php", content);
+        using HttpResponseMessage response = await Client.PostAsync(Sunucu.Adres("https://license.example/windows_renewal_api.php"), content);
         // A 403 reply gets a fixed message: the customer record must be approved, or this
         // computer's online or hybrid license must be active.
         if (response.StatusCode == HttpStatusCode.Forbidden)

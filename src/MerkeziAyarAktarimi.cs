@@ -76,7 +76,7 @@ static class MerkeziAyarAktarimi
         });
         using StringContent content = new(body, Encoding.UTF8, "application/json");
         using HttpResponseMessage response = await Client.PostAsync(
-            "https://lisans.vendor.example/windows_settings_api.php", content);
+            Sunucu.Adres("https://lisans.vendor.example/windows_settings_api.php"), content);
         if (response.StatusCode == HttpStatusCode.Forbidden)
             throw new InvalidOperationException(
                 "Bu cihazın lisans merkezinde geçerli demo, online veya "

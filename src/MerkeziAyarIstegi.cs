@@ -29,7 +29,7 @@ internal static class MerkeziAyarIstegi
     {
         Timeout = TimeSpan.FromSeconds(12)
     };
-    private const string Endpoint = "https://lisans.example/windows_settings_api.php";
+    private static readonly string Endpoint = Sunucu.Adres("https://lisans.example/windows_settings_api.php");
     /// <summary>
     /// Each name becomes a key of the settings payload, in this order. A table missing from the
     /// database makes its SELECT throw, so no reply is sent for that request.

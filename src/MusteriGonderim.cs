@@ -78,7 +78,7 @@ internal sealed class MusteriGonderim : IDisposable
                         payload["mode"] = Lisans.Merkezi || !string.IsNullOrEmpty(Lisans.ManuelKod()) ? "licensed" : "demo";
                     }
                     using StringContent content = new(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                    using HttpResponseMessage response = await http.PostAsync("https://lisans.example/musteri_api.php", content, ct);
+                    using HttpResponseMessage response = await http.PostAsync(Sunucu.Adres("https://lisans.example/musteri_api.php"), content, ct);
                     if (response.IsSuccessStatusCode)
                     {
                         using JsonDocument r = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));

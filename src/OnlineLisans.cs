@@ -11,7 +11,7 @@ namespace QUARITRO;
 ///GALNETEC İMO Proje V3.0 için istemci tarafı aktivasyon sorgusu.
 ///</summary>
 internal static class OnlineLisans{
-const string ApiUrl="https://lisans.destek-merkezi.example/client_api.php";
+static readonly string ApiUrl=Sunucu.Adres("https://lisans.destek-merkezi.example/client_api.php");
 const string UrunKodu="BO-000001";
 /// <summary>
 /// Redirects are not followed and each call times out after 15 seconds; timeouts and network

@@ -33,7 +33,7 @@ public class Form1Tests
         f.Show(); Application.DoEvents();
         steps(f);
         typeof(Form1).GetField("pendingNavigation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, null);
-    }, answer);
+    }, d => { if (d is not Form1) answer(d); });
 
     [Fact]
     public void ProjeHesaplamaSonucVeGecersizAlanMesaji()

@@ -15,3 +15,44 @@ public class ProgramTests
         Assert.Single(seen);
     }
 }
+
+[Collection("ui")]
+public class AcilisSunucuTests
+{
+    static readonly MethodInfo Main = typeof(Form1).Assembly.GetType("QUARITRO.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+
+    static void Doldur(Form f, string firma, string kisi, string tel, string mail)
+    {
+        var boxes = Ui.All(f).OfType<TextBox>().ToList();
+        boxes[0].Text = firma; boxes[1].Text = kisi; boxes[2].Text = tel; boxes[3].Text = mail; boxes[4].Text = "Ankara";
+        Ui.Click(f, "Kaydet ve Devam Et");
+    }
+
+    [Fact]
+    public void IlkAcilisMusteriFormuSunucuRetDongusuDenemeVeMerkeziBolge()
+    {
+        Veri.Sifirla(false);
+        int musteriFormu = 0;
+        var seen = Ui.Run(() => Main.Invoke(null, null), d =>
+        {
+            if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve Devam Et"))
+            {
+                musteriFormu++;
+                // First a bad e-mail (the form's own check), then a phone the server rejects, then
+                // the correction.
+                if (musteriFormu == 1) { Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@"); Doldur(d, "Örnek Ltd", "Ali Veli", "12 34", "ali@ornek.com"); }
+                else Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com");
+            }
+            else if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve devam et")) Ui.Click(d, "Kaydet ve devam et");
+            else if (d is Form1) d.Close();
+            else Ui.Answer(d, DialogResult.Cancel);
+        });
+        Assert.Equal(2, musteriFormu);
+        Assert.Contains(seen, s => s.Contains("(Telefon alanı)"));
+        // Then the central first setup and the main window with the trial's days left.
+        Assert.Contains("Bölge: MERKEZ BÖLGE  Lisans: 15 gün kaldı", seen.Last());
+        var kayit = File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM"));
+        Assert.Contains("\"phone\": \"0212 555 00 00\"", kayit);
+        Assert.Contains(QUARITRO.Lisans.Cihaz(), kayit);
+    }
+}

@@ -33,7 +33,7 @@ static class Ui
                 if (level != depth) return;
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (handled.Contains(f) || !f.Visible || !f.Modal) continue;
+                    if (handled.Contains(f) || !f.Visible || !f.Modal && f is not Form1) continue;
                     handled.Add(f);
                     seen.Add(Text(f));
                     // Answered from the message loop, not inside the tick, so that a message the
