@@ -78,4 +78,85 @@ public class Form1Tests
         Assert.Contains(seen, s => s.Contains("Şifre yanlış."));
         Assert.Contains(seen, s => s.Contains("Şifre değiştirildi."));
     }
+
+    [Fact]
+    public void BolgeTablosuYetkisizKilitliEkleDegistirKaydetAktifSilinemez()
+    {
+        var seen = new List<string>();
+        Pencere(f =>
+        {
+            Tus(f, Keys.F1);
+            Assert.True(Ui.Find<DataGridView>(f).ReadOnly);
+            Assert.False(Ui.Find<Button>(f, b => b.Text == "KAYDET").Enabled);
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            Tus(f, Keys.F1);
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "YENİ BÖLGE EKLE"), d => { Ui.Find<TextBox>(d).Text = "ANKARA"; Ui.Click(d, "EKLE"); }));
+            var grid = Ui.Find<DataGridView>(f);
+            Satir(grid, "ANKARA").Cells["K2"].Value = 1.25;
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "KAYDET"), d => Ui.Answer(d, DialogResult.OK)));
+            grid.CurrentCell = Satir(grid, "TEST").Cells[1];
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "SEÇİLİ BÖLGEYİ SİL"), d => Ui.Answer(d, DialogResult.OK)));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains(seen, s => s.Contains("Kaydedildi."));
+        Assert.Contains(seen, s => s.Contains("Aktif bölge silinemez."));
+        Assert.Equal(1.25, Veri.Calistir("SELECT K2 FROM Bolge WHERE Ad='ANKARA'"));
+    }
+
+    static DataGridViewRow Satir(DataGridView grid, string ad) =>
+        grid.Rows.Cast<DataGridViewRow>().First(r => Equals(r.Cells["Ad"].Value, ad));
+
+    // Answers the file dialog with a path, and any message with Yes.
+    static Action<Form> Dosya(string path) => d =>
+    {
+        if (d.GetType().Name != "DialogForm") { Ui.Answer(d, DialogResult.Yes); return; }
+        Ui.All(d).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Ui.Find<Button>(d, b => b.Text is "Save" or "Open").PerformClick();
+    };
+
+    [Fact]
+    public void YedekAlGeriYukleVeBozukYedekReddedilir()
+    {
+        var klasor = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        string yedek = Path.Combine(klasor, "yedek.db"), bozuk = Path.Combine(klasor, "bozuk.db");
+        File.WriteAllText(bozuk, "bozuk");
+        var seen = new List<string>();
+        Pencere(f =>
+        {
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            Menu(f, "Yedekleme İşlemleri");
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "YEDEK AL"), Dosya(yedek)));
+            Veri.Calistir("UPDATE Ayar SET KDV=1 WHERE Id=1");
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "YEDEKTEN GERİ YÜKLE"), Dosya(yedek)));
+            Menu(f, "Yedekleme İşlemleri");
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "YEDEKTEN GERİ YÜKLE"), Dosya(bozuk)));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains(seen, s => s.Contains("Yedek başarıyla oluşturuldu."));
+        Assert.Contains(seen, s => s.Contains("Geri yükleme tamamlandı."));
+        Assert.Contains(seen, s => s.StartsWith("Geri yükleme hatası"));
+        Assert.Equal(20.0, Veri.Calistir("SELECT KDV FROM Ayar WHERE Id=1"));
+    }
+
+    [Fact]
+    public void ReferansListesiExceleAktarilirVeYazdirmaOnizlemesiAcilir()
+    {
+        string xlsx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        var seen = new List<string>();
+        string baslik = null; double ilk = 0;
+        Pencere(f =>
+        {
+            Tus(f, Keys.F9);
+            Ui.Find<ComboBox>(f, c => c.DataSource != null).SelectedIndex = 1;
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "Listeyi hesapla"), d => Ui.Answer(d, DialogResult.OK)));
+            var grid = Ui.Find<DataGridView>(f);
+            baslik = grid.Columns[1].HeaderText; ilk = Convert.ToDouble(grid.Rows[0].Cells[1].Value);
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "Excel'e aktar"), Dosya(xlsx)));
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "Sayfayı Yazdır"), d => d.Close()));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains(seen, s => s.Contains("Excel dosyası kaydedildi."));
+        Assert.Contains(seen, s => s.Contains("Baskı ön izleme"));
+        using var kitap = new ClosedXML.Excel.XLWorkbook(xlsx);
+        var sayfa = kitap.Worksheet("Referans");
+        Assert.Equal(baslik, sayfa.Cell(2, 2).GetString());
+        Assert.Equal(ilk, sayfa.Cell(3, 2).GetDouble());
+    }
 }

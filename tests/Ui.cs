@@ -1,6 +1,7 @@
 // Test helpers: one STA thread runs all window code, and every form that opens while an action
 // runs is handed to an answer function that reads it and closes it.
 using System.Collections.Concurrent;
+using System.Reflection;
 using QUARITRO;
 namespace QUARITRO.Tests;
 
@@ -53,7 +54,9 @@ static class Ui
 
     public static void Do(Action act) => Run(act, f => f.Close());
 
-    public static string Text(Control c) => c.Text + " " + string.Join(" ", c.Controls.Cast<Control>().Select(Text));
+    // Mono's MessageBox draws its text, which is held in a field of its own.
+    public static string Text(Control c) => c.Text + " " + c.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(c)
+        + string.Join(" ", c.Controls.Cast<Control>().Select(Text));
 
     public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
