@@ -59,9 +59,8 @@ internal static class Lisans
 
     internal static string ManuelKod()
     {
-        // Read-only, so that a caller's open writable key stays usable under Mono's registry.
-        using RegistryKey? anahtar = Registry.CurrentUser.OpenSubKey(Key);
-        return anahtar?.GetValue("License") as string ?? "";
+        using RegistryKey anahtar = Registry.CurrentUser.CreateSubKey(Key);
+        return anahtar.GetValue("License") as string ?? "";
     }
 
     /// <summary>
