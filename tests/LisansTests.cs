@@ -21,9 +21,7 @@ public class LisansTests
             Ui.Click(d, "Offline lisansı etkinleştir");
             Ui.Find<Button>(d, b => b.Text == "" && b.Parent.Parent == d && b.Visible).PerformClick();
             // Closed once the online check has answered.
-            var bekle = new System.Windows.Forms.Timer { Interval = 200 };
-            bekle.Tick += (_, _) => { if (!Ui.Text(d).Contains("kontrol ediliyor")) { bekle.Dispose(); son = Ui.Text(d); d.Close(); } };
-            bekle.Start();
+            Ui.Bekle(d, "kontrol ediliyor", () => { son = Ui.Text(d); d.Close(); });
         });
         Assert.Contains(seen, s => s.Contains("Lisans imzası geçersiz."));
         Assert.Contains("(no_active_license)", son);

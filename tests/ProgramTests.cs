@@ -33,6 +33,7 @@ public class AcilisSunucuTests
     {
         Veri.Sifirla(false);
         int musteriFormu = 0;
+        var uzatma = new List<string>();
         var seen = Ui.Run(() => Main.Invoke(null, null), d =>
         {
             if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve Devam Et"))
@@ -44,13 +45,25 @@ public class AcilisSunucuTests
                 else Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com");
             }
             else if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve devam et")) Ui.Click(d, "Kaydet ve devam et");
-            else if (d is Form1) d.Close();
+            else if (d is Form1)
+            {
+                // The renewal packages (billing stand-in): a purchase request stays unpaid.
+                uzatma.AddRange(Ui.Run(() => LisansIslemleri.UzatmaDugmesiOlustur(d).PerformClick(), p => Ui.Bekle(p, "yükleniyor", () =>
+                {
+                    Ui.Find<ListBox>(p).SelectedIndex = 0;
+                    Ui.Click(p, "Satın alma talebi gönder");
+                    Ui.Bekle(p, "gönderiliyor", () => { uzatma.Add(Ui.Text(p)); p.Close(); });
+                })));
+                d.Close();
+            }
             else Ui.Answer(d, DialogResult.Cancel);
         });
         Assert.Equal(2, musteriFormu);
         Assert.Contains(seen, s => s.Contains("(Telefon alanı)"));
         // Then the central first setup and the main window with the trial's days left.
-        Assert.Contains("Bölge: MERKEZ BÖLGE  Lisans: 15 gün kaldı", seen.Last());
+        Assert.Contains(seen, s => s.Contains("Bölge: MERKEZ BÖLGE  Lisans: 15 gün kaldı"));
+        Assert.Contains(uzatma, s => s.Contains("Talebiniz gönderildi. Yönetici onayı bekleniyor"));
+        Assert.Contains("\"paid\": false", File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM")));
         var kayit = File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM"));
         Assert.Contains("\"phone\": \"0212 555 00 00\"", kayit);
         Assert.Contains(QUARITRO.Lisans.Cihaz(), kayit);

@@ -65,6 +65,14 @@ static class Ui
 
     public static void Click(Control c, string text) => Find<Button>(c, b => b.Text == text).PerformClick();
 
+    // Runs then once the form no longer shows the busy text (an awaited server reply has come).
+    public static void Bekle(Form f, string busy, Action then)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) => { if (!Text(f).Contains(busy)) { timer.Dispose(); then(); } };
+        timer.Start();
+    }
+
     // Closes a message with the given answer (OK for plain messages).
     public static void Answer(Form f, DialogResult r) { f.DialogResult = r; f.Close(); }
 }
