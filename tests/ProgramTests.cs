@@ -69,3 +69,24 @@ public class AcilisSunucuTests
         Assert.Contains(QUARITRO.Lisans.Cihaz(), kayit);
     }
 }
+
+[Collection("ui")]
+public class UrunKontrolTests
+{
+    [Fact]
+    public async Task UrunDurumuSunucudanOkunurKapaliysaMesajiyla()
+    {
+        string yol = Environment.GetEnvironmentVariable("SUNUCU_DURUM");
+        var durum = File.Exists(yol) ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(yol)).AsObject() : new();
+        Assert.True(await UrunKontrol.Kontrol());
+        durum["product"] = new System.Text.Json.Nodes.JsonObject { ["enabled"] = false, ["message"] = "Ürün bakımda." };
+        File.WriteAllText(yol, durum.ToJsonString());
+        try
+        {
+            Assert.False(await UrunKontrol.Kontrol());
+            Assert.True(UrunKontrol.AcikcaKapali);
+            Assert.Equal("Ürün bakımda.", UrunKontrol.Mesaj);
+        }
+        finally { durum["product"]["enabled"] = true; File.WriteAllText(yol, durum.ToJsonString()); }
+    }
+}
