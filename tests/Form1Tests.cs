@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using QUARITRO;
 namespace QUARITRO.Tests;
 
@@ -100,6 +102,52 @@ public class Form1Tests
         Assert.Contains(seen, s => s.Contains("Kaydedildi."));
         Assert.Contains(seen, s => s.Contains("Aktif bölge silinemez."));
         Assert.Equal(1.25, Veri.Calistir("SELECT K2 FROM Bolge WHERE Ad='ANKARA'"));
+    }
+
+    [Fact]
+    public void MusteriKaydiGonderilirMerkezdenSecilenBolumlerAlinirVeVarsayilanlaraDonulur()
+    {
+        string kayit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALNETEC", "IMO_V3", "Musteri", "kayit.dat");
+        bool Gonderildi() { try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(kayit), null, DataProtectionScope.CurrentUser)).Contains("\"sent\":true"); } catch (IOException) { return false; } }
+        var seen = new List<string>();
+        bool bitti = false;
+        try
+        {
+            Ui.Run(() => MusteriIlkKurulum.Tamamla(), d => Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com"));
+            // The saved customer record is sent to the customer server, which takes it.
+            using (var gonderim = new MusteriGonderim())
+            {
+                gonderim.Baslat();
+                Assert.True(SpinWait.SpinUntil(Gonderildi, 20000));
+            }
+            Assert.Contains("\"received\"", File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM")));
+            Pencere(f =>
+            {
+                seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+                Menu(f, "Yedekleme İşlemleri");
+                seen.AddRange(Ui.Run(() => { Ui.Click(f, "LİSANS MERKEZİNDEN AYARLARI AL"); while (!bitti) Application.DoEvents(); }, d =>
+                {
+                    if (d.Text != "Lisans merkezinden ayarları al") { bitti |= !d.Text.StartsWith("Ayar aktarımını onayla"); Ui.Answer(d, DialogResult.Yes); return; }
+                    Ui.Find<CheckBox>(d, c => c.Text == "Birim maliyetler").Checked = true;
+                    Ui.Find<Button>(d, b => b.Text.StartsWith("Seçilen bölümleri al")).PerformClick();
+                }));
+                Assert.Equal(12000.0, Veri.Calistir("SELECT Tutar FROM Maliyet WHERE Sinif=2 AND Grup='A'"));
+                Assert.Null(Veri.Calistir("SELECT Ad FROM Bolge WHERE Ad='MERKEZ BÖLGE'"));
+                // Back to the central defaults: every section replaced after a question.
+                Menu(f, "Yedekleme İşlemleri");
+                bitti = false;
+                seen.AddRange(Ui.Run(() => { Ui.Click(f, "VARSAYILAN DEĞERLERE DÖN"); while (!bitti) Application.DoEvents(); }, d =>
+                {
+                    bitti |= !Ui.Text(d).Contains("Devam edilsin mi?");
+                    Ui.Answer(d, DialogResult.Yes);
+                }));
+            }, d => Ui.Answer(d, DialogResult.OK));
+        }
+        finally { File.Delete(kayit); }
+        Assert.Contains(seen, s => s.Contains("Seçilen ayarlar aktarıldı."));
+        Assert.Contains(seen, s => s.Contains("Güncel merkezi ayarlar yüklendi."));
+        Assert.Equal("MERKEZ BÖLGE", Veri.Calistir("SELECT Bolge FROM Ayar WHERE Id=1"));
+        Assert.Equal(0L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Grup='C'"));
     }
 
     static DataGridViewRow Satir(DataGridView grid, string ad) =>

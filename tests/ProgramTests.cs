@@ -21,13 +21,6 @@ public class AcilisSunucuTests
 {
     static readonly MethodInfo Main = typeof(Form1).Assembly.GetType("QUARITRO.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 
-    static void Doldur(Form f, string firma, string kisi, string tel, string mail)
-    {
-        var boxes = Ui.All(f).OfType<TextBox>().ToList();
-        boxes[0].Text = firma; boxes[1].Text = kisi; boxes[2].Text = tel; boxes[3].Text = mail; boxes[4].Text = "Ankara";
-        Ui.Click(f, "Kaydet ve Devam Et");
-    }
-
     [Fact]
     public void IlkAcilisMusteriFormuSunucuRetDongusuDenemeVeMerkeziBolge()
     {
@@ -41,8 +34,8 @@ public class AcilisSunucuTests
                 musteriFormu++;
                 // First a bad e-mail (the form's own check), then a phone the server rejects, then
                 // the correction.
-                if (musteriFormu == 1) { Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@"); Doldur(d, "Örnek Ltd", "Ali Veli", "12 34", "ali@ornek.com"); }
-                else Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com");
+                if (musteriFormu == 1) { Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@"); Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "12 34", "ali@ornek.com"); }
+                else Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com");
             }
             else if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve devam et")) Ui.Click(d, "Kaydet ve devam et");
             else if (d is Form1)

@@ -73,6 +73,14 @@ static class Ui
         timer.Start();
     }
 
+    // Fills the first-run customer form and saves it.
+    public static void Doldur(Form f, string firma, string kisi, string tel, string mail)
+    {
+        var boxes = All(f).OfType<TextBox>().ToList();
+        boxes[0].Text = firma; boxes[1].Text = kisi; boxes[2].Text = tel; boxes[3].Text = mail; boxes[4].Text = "Ankara";
+        Click(f, "Kaydet ve Devam Et");
+    }
+
     // Closes a message with the given answer (OK for plain messages).
     public static void Answer(Form f, DialogResult r) { f.DialogResult = r; f.Close(); }
 }
