@@ -150,6 +150,58 @@ public class Form1Tests
         Assert.Equal(0L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Grup='C'"));
     }
 
+    [Fact]
+    public void YapiTuruVeGrubuEklenirSilinirAktifTurKorunur()
+    {
+        var seen = new List<string>();
+        Pencere(f =>
+        {
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            foreach (var (tus, ad) in new[] { (Keys.F3, "VI. Sınıf Yapılar"), (Keys.F4, "AB"), (Keys.F4, "e") })
+            {
+                Tus(f, tus);
+                seen.AddRange(Ui.Run(() => Ui.Click(f, "YENİ KAYIT EKLE"), d => { if (d.Text.StartsWith("Yeni")) { Ui.Find<TextBox>(d).Text = ad; Ui.Click(d, "EKLE"); } else Ui.Answer(d, DialogResult.OK); }));
+                seen.AddRange(Ui.Run(() => Ui.Click(f, "KAYDET"), d => Ui.Answer(d, DialogResult.OK)));
+            }
+            Assert.Equal(5L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Sinif=6"));
+            Assert.Equal(6L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Grup='E'"));
+            Assert.Equal(DBNull.Value, Veri.Calistir("SELECT K6 FROM Oran"));
+            // The group goes with its prices; the active building type stays.
+            foreach (var (tus, ad) in new[] { (Keys.F4, "E"), (Keys.F3, "II. Sınıf Yapılar") })
+            {
+                Tus(f, tus);
+                var grid = Ui.Find<DataGridView>(f);
+                grid.CurrentCell = Satir(grid, ad).Cells["Ad"];
+                seen.AddRange(Ui.Run(() => Ui.Click(f, "SEÇİLİ KAYDI SİL"), d => Ui.Answer(d, DialogResult.Yes)));
+                seen.AddRange(Ui.Run(() => Ui.Click(f, "KAYDET"), d => Ui.Answer(d, DialogResult.OK)));
+            }
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains(seen, s => s.Contains("Geçersiz veya mevcut kayıt."));
+        Assert.Contains(seen, s => s.Contains("Aktif yapı türü veya son grup silinemez."));
+        Assert.Equal(0L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Grup='E'"));
+        Assert.Equal(4L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Sinif=2"));
+    }
+
+    [Fact]
+    public void TabloDegisikligiKaydedilirAyrilirkenSorulur()
+    {
+        var seen = new List<string>();
+        Pencere(f =>
+        {
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            Tus(f, Keys.F5);
+            var grid = Ui.Find<DataGridView>(f);
+            grid.Rows.Cast<DataGridViewRow>().First(r => Equals(r.Cells["Sinif"].Value, 1L) && Equals(r.Cells["Grup"].Value, "C")).Cells["Tutar"].Value = 2500.0;
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "KAYDET"), d => Ui.Answer(d, DialogResult.OK)));
+            Tus(f, Keys.F8);
+            Ui.Find<DataGridView>(f).Rows[0].Cells["KDV"].Value = 10.0;
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F7), d => Ui.Answer(d, d.Text.StartsWith("Kaydedilmemiş") ? DialogResult.Yes : DialogResult.OK)));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains(seen, s => s.StartsWith("Kaydedilmemiş değişiklikler"));
+        Assert.Equal(2500.0, Veri.Calistir("SELECT Tutar FROM Maliyet WHERE Sinif=1 AND Grup='C'"));
+        Assert.Equal(10.0, Veri.Calistir("SELECT KDV FROM Ayar WHERE Id=1"));
+    }
+
     static DataGridViewRow Satir(DataGridView grid, string ad) =>
         grid.Rows.Cast<DataGridViewRow>().First(r => Equals(r.Cells["Ad"].Value, ad));
 
