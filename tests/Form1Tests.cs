@@ -202,6 +202,25 @@ public class Form1Tests
         Assert.Equal(10.0, Veri.Calistir("SELECT KDV FROM Ayar WHERE Id=1"));
     }
 
+    [Fact]
+    public void HakkindaSayfasiDestekBilgisiVeLisansDugmesi()
+    {
+        var seen = new List<string>();
+        string hakkinda = null, durum = null;
+        Pencere(f =>
+        {
+            Menu(f, "Hakkında ve Teknik Destek");
+            hakkinda = Ui.Text(f);
+            durum = Lisans.Kontrol().message;
+            seen.AddRange(Ui.Run(() => Ui.Click(f, "Destek Bilgilerini Kopyala"), d => Ui.Answer(d, DialogResult.OK)));
+            seen.AddRange(Ui.Run(() => Menu(f, "Lisans İşlemleri"), d => d.Close()));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.Contains("Lisans sahibi: " + Lisans.LisansSahibi(), hakkinda);
+        Assert.Contains(durum, hakkinda);
+        Assert.Contains(seen, s => s.Contains("Destek bilgileri panoya kopyalandı."));
+        Assert.Contains(seen, s => s.Contains("Bilgisayar kodu"));
+    }
+
     static DataGridViewRow Satir(DataGridView grid, string ad) =>
         grid.Rows.Cast<DataGridViewRow>().First(r => Equals(r.Cells["Ad"].Value, ad));
 
