@@ -107,7 +107,7 @@ public class Form1Tests
     [Fact]
     public void MusteriKaydiGonderilirMerkezdenSecilenBolumlerAlinirVeVarsayilanlaraDonulur()
     {
-        string kayit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALNETEC", "IMO_V3", "Musteri", "kayit.dat");
+        string kayit = Veri.MusteriKaydi;
         bool Gonderildi() { try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(kayit), null, DataProtectionScope.CurrentUser)).Contains("\"sent\":true"); } catch (IOException) { return false; } }
         var seen = new List<string>();
         bool bitti = false;

@@ -64,6 +64,31 @@ public class AcilisSunucuTests
 }
 
 [Collection("ui")]
+public class IlkKurulumTests
+{
+    [Fact]
+    public void MerkeziAyarAlinamazsaYerelBolgeKurulur()
+    {
+        Veri.Sifirla(false);
+        File.Delete(Veri.MusteriKaydi);
+        bool sonuc = false;
+        var seen = Ui.Run(() => sonuc = IlkKurulum.Tamamla(), d =>
+        {
+            if (d.Text != "GALNETEC - İlk Kurulum Ayarları") { Ui.Answer(d, DialogResult.No); return; }
+            Ui.Click(d, "KAYDET VE BAŞLA");
+            Ui.Find<TextBox>(d).Text = "ALANYA 2026";
+            Ui.Find<NumericUpDown>(d).Value = 1.2M;
+            Ui.Click(d, "KAYDET VE BAŞLA");
+        });
+        Assert.True(sonuc);
+        Assert.Contains(seen, s => s.Contains("Merkezi ayarlar alınamadı."));
+        Assert.Contains(seen, s => s.Contains("Bölge adı zorunludur."));
+        Assert.Equal("ALANYA 2026", Veri.Calistir("SELECT Bolge FROM Ayar WHERE Id=1"));
+        Assert.Equal(1.2, Veri.Calistir("SELECT K1 FROM Bolge WHERE Ad='ALANYA 2026'"));
+    }
+}
+
+[Collection("ui")]
 public class UrunKontrolTests
 {
     [Fact]

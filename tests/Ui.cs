@@ -89,6 +89,9 @@ static class Ui
 // setup leaves it.
 static class Veri
 {
+    // The customer record that the first-run form saves.
+    public static readonly string MusteriKaydi = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALNETEC", "IMO_V3", "Musteri", "kayit.dat");
+
     public static void Sifirla(bool bolge = true)
     {
         foreach (var f in new[] { Veritabani.DosyaYolu, Veritabani.DosyaYolu + "-wal", Veritabani.DosyaYolu + "-shm" })
