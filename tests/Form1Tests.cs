@@ -82,6 +82,41 @@ public class Form1Tests
     }
 
     [Fact]
+    public void SifreKurtarmaImzasizKodlaReddedilir()
+    {
+        var seen = new List<string>();
+        string talep = null;
+        Pencere(f =>
+        {
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            Tus(f, Keys.F11);
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), d =>
+            {
+                if (d.Text == "Yetkili Girişi")
+                {
+                    var link = Ui.Find<LinkLabel>(d);
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+                    Ui.Answer(d, DialogResult.Cancel);
+                }
+                else if (d.Text == "Yetkili Şifre Kurtarma")
+                {
+                    var boxes = Ui.All(d).OfType<TextBox>().ToList();
+                    talep = boxes[0].Text;
+                    boxes[1].Text = Convert.ToBase64String(new byte[384]);
+                    boxes[2].Text = boxes[3].Text = "abcd";
+                    Ui.Click(d, "Şifreyi sıfırla");
+                    d.Close();
+                }
+                else Ui.Answer(d, DialogResult.OK);
+            }));
+            seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
+            Assert.True((bool)typeof(Form1).GetField("yetkili", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+        }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.StartsWith("IMO-RESET-V1|", talep);
+        Assert.Contains(seen, s => s.Contains("Kurtarma kodu geçersiz."));
+    }
+
+    [Fact]
     public void BolgeTablosuYetkisizKilitliEkleDegistirKaydetAktifSilinemez()
     {
         var seen = new List<string>();
