@@ -50,3 +50,19 @@ public class HesaplamaTests
         Assert.Throws<InvalidOperationException>(() => Hesaplama.Hesapla(100, 1, 1, "3A", false));
     }
 }
+
+[Collection("ui")]
+public class VeritabaniTests
+{
+    [Fact]
+    public void SemaGuncellemesiYeniSinifaSutunVeFiyatSatiriUnutulanVarsayilaniDuzeltir()
+    {
+        Veri.Sifirla();
+        Veri.Calistir("INSERT INTO Sinif VALUES(7,'VII. Sınıf Yapılar',1); UPDATE Ayar SET VarsayilanGrup='1C' WHERE Id=1");
+        Veritabani.SemaKontrolunuYenile();
+        Assert.Equal(DBNull.Value, Veri.Calistir("SELECT K7 FROM Oran"));
+        Assert.Equal(4L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Sinif=7 AND Tutar IS NULL"));
+        Assert.Equal(7L, Veri.Calistir("SELECT Id FROM MaliyetSinif WHERE Id=7"));
+        Assert.Equal("1A", Veri.Calistir("SELECT VarsayilanGrup FROM Ayar WHERE Id=1"));
+    }
+}
