@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.Win32;
 using QUARITRO;
 namespace QUARITRO.Tests;
 
@@ -106,5 +107,42 @@ public class UrunKontrolTests
             Assert.Equal("Ürün bakımda.", UrunKontrol.Mesaj);
         }
         finally { durum["product"]["enabled"] = true; File.WriteAllText(yol, durum.ToJsonString()); }
+    }
+}
+
+[Collection("ui")]
+public class DenemeSuresiTests
+{
+    static readonly string Durum = Environment.GetEnvironmentVariable("SUNUCU_DURUM");
+
+    // Moves this device's first registration on the customer stand-in to the given days ago and
+    // asks it again.
+    static (bool ok, int days, string message) Sor(double gunOnce)
+    {
+        var durum = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Durum));
+        durum["customers"][Lisans.Cihaz()]["first_seen"] = DateTimeOffset.UtcNow.AddDays(-gunOnce).ToUnixTimeSeconds();
+        File.WriteAllText(Durum, durum.ToJsonString());
+        DemoSunucu.Guncelle().GetAwaiter().GetResult();
+        return Lisans.Kontrol();
+    }
+
+    [Fact]
+    public void DenemeGunleriIlkKayittanSayilirVeSuresiDolar()
+    {
+        Ui.Run(() => MusteriIlkKurulum.Tamamla(), d => Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com"));
+        DemoSunucu.Guncelle().GetAwaiter().GetResult();
+        try
+        {
+            Assert.Equal((true, 15), (Sor(0).ok, Lisans.Kontrol().days));
+            Assert.Equal((true, 5), (Sor(10.01).ok, Lisans.Kontrol().days));
+            // The earlier start stays on this machine even when the server's moves later.
+            Assert.Equal(5, Sor(0).days);
+            Assert.Equal((false, "15 günlük demo süresi doldu."), (Sor(16).ok, Sor(16).message));
+        }
+        finally
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\GALNETEC\IMO_V3\Trial", false);
+            Sor(0);
+        }
     }
 }
