@@ -163,11 +163,13 @@ public class Form1Tests
                 seen.AddRange(Ui.Run(() => { Ui.Click(f, "LİSANS MERKEZİNDEN AYARLARI AL"); while (!bitti) Application.DoEvents(); }, d =>
                 {
                     if (d.Text != "Lisans merkezinden ayarları al") { bitti |= !d.Text.StartsWith("Ayar aktarımını onayla"); Ui.Answer(d, DialogResult.Yes); return; }
-                    Ui.Find<CheckBox>(d, c => c.Text == "Birim maliyetler").Checked = true;
+                    // The settings name a region that is not here, so the regions go along.
+                    foreach (var bolum in new[] { "Birim maliyetler", "Genel ayarlar" }) Ui.Find<CheckBox>(d, c => c.Text == bolum).Checked = true;
                     Ui.Find<Button>(d, b => b.Text.StartsWith("Seçilen bölümleri al")).PerformClick();
                 }));
                 Assert.Equal(12000.0, Veri.Calistir("SELECT Tutar FROM Maliyet WHERE Sinif=2 AND Grup='A'"));
-                Assert.Null(Veri.Calistir("SELECT Ad FROM Bolge WHERE Ad='MERKEZ BÖLGE'"));
+                Assert.Equal("MERKEZ BÖLGE", Veri.Calistir("SELECT Bolge FROM Ayar WHERE Id=1"));
+                Assert.Equal(0L, Veri.Calistir("SELECT COUNT(*) FROM Hizmet WHERE Ad='Tesisat projesi' AND Katsayi=0.25"));
                 // Back to the central defaults: every section replaced after a question.
                 Menu(f, "Yedekleme İşlemleri");
                 bitti = false;
@@ -179,10 +181,11 @@ public class Form1Tests
             }, d => Ui.Answer(d, DialogResult.OK));
         }
         finally { File.Delete(kayit); }
+        Assert.Contains(seen, s => s.Contains("Birlikte aktarılması gereken bölümler: Bölge katsayıları\n"));
         Assert.Contains(seen, s => s.Contains("Seçilen ayarlar aktarıldı."));
         Assert.Contains(seen, s => s.Contains("Güncel merkezi ayarlar yüklendi."));
-        Assert.Equal("MERKEZ BÖLGE", Veri.Calistir("SELECT Bolge FROM Ayar WHERE Id=1"));
         Assert.Equal(0L, Veri.Calistir("SELECT COUNT(*) FROM Maliyet WHERE Grup='C'"));
+        Assert.Equal(0.25, Veri.Calistir("SELECT Katsayi FROM Hizmet WHERE Ad='Tesisat projesi'"));
     }
 
     [Fact]
