@@ -142,8 +142,7 @@ public class Form1Tests
     [Fact]
     public void MusteriKaydiGonderilirMerkezdenSecilenBolumlerAlinirVeVarsayilanlaraDonulur()
     {
-        string kayit = Veri.MusteriKaydi;
-        bool Gonderildi() { try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(kayit), null, DataProtectionScope.CurrentUser)).Contains("\"sent\":true"); } catch (IOException) { return false; } }
+        bool Gonderildi() { try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Veri.MusteriKaydi), null, DataProtectionScope.CurrentUser)).Contains("\"sent\":true"); } catch (IOException) { return false; } }
         var seen = new List<string>();
         bool bitti = false;
         try
@@ -155,7 +154,7 @@ public class Form1Tests
                 gonderim.Baslat();
                 Assert.True(SpinWait.SpinUntil(Gonderildi, 20000));
             }
-            Assert.Contains("\"received\"", File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM")));
+            Assert.Contains("\"received\"", File.ReadAllText(Veri.SunucuDurumu));
             Pencere(f =>
             {
                 seen.AddRange(Ui.Run(() => Tus(f, Keys.F11), Sifre("1234")));
@@ -180,7 +179,7 @@ public class Form1Tests
                 }));
             }, d => Ui.Answer(d, DialogResult.OK));
         }
-        finally { File.Delete(kayit); }
+        finally { File.Delete(Veri.MusteriKaydi); }
         Assert.Contains(seen, s => s.Contains("Birlikte aktarılması gereken bölümler: Bölge katsayıları\n"));
         Assert.Contains(seen, s => s.Contains("Seçilen ayarlar aktarıldı."));
         Assert.Contains(seen, s => s.Contains("Güncel merkezi ayarlar yüklendi."));

@@ -57,8 +57,8 @@ public class AcilisSunucuTests
         // Then the central first setup and the main window with the trial's days left.
         Assert.Contains(seen, s => s.Contains("Bölge: MERKEZ BÖLGE  Lisans: 15 gün kaldı"));
         Assert.Contains(uzatma, s => s.Contains("Talebiniz gönderildi. Yönetici onayı bekleniyor"));
-        Assert.Contains("\"paid\": false", File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM")));
-        var kayit = File.ReadAllText(Environment.GetEnvironmentVariable("SUNUCU_DURUM"));
+        var kayit = File.ReadAllText(Veri.SunucuDurumu);
+        Assert.Contains("\"paid\": false", kayit);
         Assert.Contains("\"phone\": \"0212 555 00 00\"", kayit);
         Assert.Contains(QUARITRO.Lisans.Cihaz(), kayit);
     }
@@ -95,7 +95,7 @@ public class UrunKontrolTests
     [Fact]
     public async Task UrunDurumuSunucudanOkunurKapaliysaMesajiyla()
     {
-        string yol = Environment.GetEnvironmentVariable("SUNUCU_DURUM");
+        string yol = Veri.SunucuDurumu;
         var durum = File.Exists(yol) ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(yol)).AsObject() : new();
         Assert.True(await UrunKontrol.Kontrol());
         durum["product"] = new System.Text.Json.Nodes.JsonObject { ["enabled"] = false, ["message"] = "Ürün bakımda." };
@@ -113,15 +113,13 @@ public class UrunKontrolTests
 [Collection("ui")]
 public class DenemeSuresiTests
 {
-    static readonly string Durum = Environment.GetEnvironmentVariable("SUNUCU_DURUM");
-
     // Moves this device's first registration on the customer stand-in to the given days ago and
     // asks it again.
     static (bool ok, int days, string message) Sor(double gunOnce)
     {
-        var durum = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Durum));
+        var durum = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Veri.SunucuDurumu));
         durum["customers"][Lisans.Cihaz()]["first_seen"] = DateTimeOffset.UtcNow.AddDays(-gunOnce).ToUnixTimeSeconds();
-        File.WriteAllText(Durum, durum.ToJsonString());
+        File.WriteAllText(Veri.SunucuDurumu, durum.ToJsonString());
         DemoSunucu.Guncelle().GetAwaiter().GetResult();
         return Lisans.Kontrol();
     }
@@ -133,11 +131,14 @@ public class DenemeSuresiTests
         DemoSunucu.Guncelle().GetAwaiter().GetResult();
         try
         {
-            Assert.Equal((true, 15), (Sor(0).ok, Lisans.Kontrol().days));
-            Assert.Equal((true, 5), (Sor(10.01).ok, Lisans.Kontrol().days));
+            var (ok, gun, _) = Sor(0);
+            Assert.Equal((true, 15), (ok, gun));
+            (ok, gun, _) = Sor(10.01);
+            Assert.Equal((true, 5), (ok, gun));
             // The earlier start stays on this machine even when the server's moves later.
             Assert.Equal(5, Sor(0).days);
-            Assert.Equal((false, "15 günlük demo süresi doldu."), (Sor(16).ok, Sor(16).message));
+            var (dolmus, _, mesaj) = Sor(16);
+            Assert.Equal((false, "15 günlük demo süresi doldu."), (dolmus, mesaj));
         }
         finally
         {

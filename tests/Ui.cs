@@ -90,6 +90,9 @@ static class Ui
 static class Veri
 {
     // The customer record that the first-run form saves.
+    // The state file of the server stand-ins that the tests run against.
+    public static readonly string SunucuDurumu = Environment.GetEnvironmentVariable("SUNUCU_DURUM");
+
     public static readonly string MusteriKaydi = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALNETEC", "IMO_V3", "Musteri", "kayit.dat");
 
     public static void Sifirla(bool bolge = true)
