@@ -1578,7 +1578,7 @@ public partial class Form1 : Form
         };
         body.Controls.Add(grid); body.Controls.Add(filters); body.Controls.Add(note);
         DataTable selected = Read("SELECT Sinif FROM Ayar WHERE Id=1");
-        if (selected.Rows.Count > 0) type.SelectedValue = Convert.ToInt32(selected.Rows[0][0]);
+        if (selected.Rows.Count > 0) type.SelectedValue = Convert.ToInt64(selected.Rows[0][0]);
         CalculateReferenceList();
 
         void ApplyReferenceFilters()

@@ -298,16 +298,19 @@ public class Form1Tests
         string xlsx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         var seen = new List<string>();
         string baslik = null; double ilk = 0;
-        Pencere(f =>
+        object tur = null, kayitli = Veri.Calistir("SELECT Sinif FROM Ayar WHERE Id=1");
+        var acilis = Pencere(f =>
         {
             Tus(f, Keys.F9);
-            Ui.Find<ComboBox>(f, c => c.DataSource != null).SelectedIndex = 1;
-            seen.AddRange(Ui.Run(() => Ui.Click(f, "Listeyi hesapla"), d => Ui.Answer(d, DialogResult.OK)));
+            tur = Ui.Find<ComboBox>(f, c => c.DataSource != null).SelectedValue;
             var grid = Ui.Find<DataGridView>(f);
             baslik = grid.Columns[1].HeaderText; ilk = Convert.ToDouble(grid.Rows[0].Cells[1].Value);
+            Assert.All(grid.Rows[0].Cells.Cast<DataGridViewCell>(), c => Assert.True(Convert.ToDouble(c.Value) > 0));
             seen.AddRange(Ui.Run(() => Ui.Click(f, "Excel'e aktar"), Dosya(xlsx)));
             seen.AddRange(Ui.Run(() => Ui.Click(f, "Sayfayı Yazdır"), d => d.Close()));
         }, d => Ui.Answer(d, DialogResult.OK));
+        Assert.DoesNotContain(acilis, s => s.Contains("bulunamadı"));
+        Assert.Equal(kayitli, tur);
         Assert.Contains(seen, s => s.Contains("Excel dosyası kaydedildi."));
         Assert.Contains(seen, s => s.Contains("Baskı ön izleme"));
         using var kitap = new ClosedXML.Excel.XLWorkbook(xlsx);
