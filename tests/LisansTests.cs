@@ -12,6 +12,7 @@ public class LisansTests
         string kod = Convert.ToBase64String(Encoding.UTF8.GetBytes($"IMO-LIC-V3|{Lisans.Cihaz()}|0|{DateTime.UtcNow.AddYears(1).Ticks}|"))
             + "." + Convert.ToBase64String(new byte[384]);
         string son = null;
+        bool kodAlani = false;
         var seen = Ui.Run(() => { using var f = new LisansEkrani(); f.ShowDialog(); }, d =>
         {
             if (d is not LisansEkrani) { Ui.Answer(d, DialogResult.Yes); return; }
@@ -21,10 +22,12 @@ public class LisansTests
             Ui.Click(d, "Offline lisansı etkinleştir");
             Ui.Find<Button>(d, b => b.Text == "" && b.Parent.Parent == d && b.Visible).PerformClick();
             // Closed once the online check has answered.
-            Ui.Bekle(d, "kontrol ediliyor", () => { son = Ui.Text(d); d.Close(); });
+            Ui.Bekle(d, "kontrol ediliyor", () => { son = Ui.Text(d); kodAlani = Ui.Find<Button>(d, b => b.Text == "Offline kod alanını gizle").Enabled; d.Close(); });
         });
         Assert.Contains(seen, s => s.Contains("Lisans imzası geçersiz."));
         Assert.Contains("(no_active_license)", son);
+        // The offline code toggle is usable again once the check is over.
+        Assert.True(kodAlani);
         Assert.False(Lisans.Kontrol().ok && Lisans.ManuelLisansSecili);
     }
 }
