@@ -87,7 +87,7 @@ internal static class IlkKurulum
         {
             var panel = new Panel { Width = 126, Height = 65 };
             panel.Controls.Add(new Label { Text = fields[i], AutoSize = true });
-            var box = new NumericUpDown { DecimalPlaces = 8, Maximum = 1000000000000M, Increment = .01M, Value = values[i], Width = 120, Location = new Point(0, 26) };
+            var box = new NumericUpDown { DecimalPlaces = 8, Maximum = 1000000000000M, Increment = .01M, Value = values[i], Minimum = .00000001M, Width = 120, Location = new Point(0, 26) };
             panel.Controls.Add(box); grid.Controls.Add(panel); inputs.Add(box);
         }
         var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 55, Padding = new Padding(8), FlowDirection = FlowDirection.RightToLeft };

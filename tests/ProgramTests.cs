@@ -38,7 +38,12 @@ public class AcilisSunucuTests
                 if (musteriFormu == 1) { Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@"); Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "12 34", "ali@ornek.com"); }
                 else Ui.Doldur(d, "Örnek Ltd", "Ali Veli", "0212 555 00 00", "ali@ornek.com");
             }
-            else if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve devam et")) Ui.Click(d, "Kaydet ve devam et");
+            else if (Ui.All(d).Any(c => c is Button && c.Text == "Kaydet ve devam et"))
+            {
+                // A coefficient typed as zero is not stored as zero.
+                Ui.Find<NumericUpDown>(d).Text = "0";
+                Ui.Click(d, "Kaydet ve devam et");
+            }
             else if (d is Form1)
             {
                 // The renewal packages (billing stand-in): a purchase request stays unpaid.
@@ -56,6 +61,7 @@ public class AcilisSunucuTests
         Assert.Contains(seen, s => s.Contains("(Telefon alanı)"));
         // Then the central first setup and the main window with the trial's days left.
         Assert.Contains(seen, s => s.Contains("Bölge: MERKEZ BÖLGE  Lisans: 15 gün kaldı"));
+        Assert.True(Convert.ToDouble(Veri.Calistir("SELECT K1 FROM Bolge WHERE Ad='MERKEZ BÖLGE'")) > 0);
         Assert.Contains(uzatma, s => s.Contains("Talebiniz gönderildi. Yönetici onayı bekleniyor"));
         var kayit = File.ReadAllText(Veri.SunucuDurumu);
         Assert.Contains("\"paid\": false", kayit);
