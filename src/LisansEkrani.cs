@@ -155,7 +155,7 @@ internal sealed class LisansEkrani : Form
             finally
             {
                 busy = false;
-                if (!closing && !IsDisposed) { check.Enabled = enroll.Enabled = close.Enabled = true; activate.Enabled = CanEnterOfflineCode(); offlineCodeToggle.Enabled = detailsExpanded && CanEnterOfflineCode(); retry_OnlineAuthorizationRetry(); }
+                if (!closing && !IsDisposed) { check.Enabled = enroll.Enabled = close.Enabled = true; bool codePossible = CanEnterOfflineCode(); activate.Enabled = codePossible; offlineCodeToggle.Enabled = detailsExpanded && codePossible; retry_OnlineAuthorizationRetry(); }
             }
             void retry_OnlineAuthorizationRetry() { if (closing || IsDisposed || Lisans.Kontrol().Item1) return; retry.Interval = string.IsNullOrEmpty(OnlineLisansYonetici.DogrulamaNo) ? 60000 : 5000; retry.Start(); }
         }
