@@ -29,7 +29,7 @@ internal static class ModernMesaj
         string caption = "Bilgilendirme", MessageBoxButtons buttons = MessageBoxButtons.OK,
         MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1)
     {
-        Color navy = Color.FromArgb(20, 38, 62), gold = Color.FromArgb(37, 99, 235);
+        Color navy = Color.FromArgb(20, 38, 62), blue = Color.FromArgb(37, 99, 235);
         // True only for the two button sets drawn as Evet/Hayır(/İptal). It also keeps question
         // dialogs out of the green success case below.
         bool multiple = buttons is MessageBoxButtons.YesNo or MessageBoxButtons.YesNoCancel;
@@ -37,7 +37,7 @@ internal static class ModernMesaj
         {
             MessageBoxIcon.Warning => Color.FromArgb(180, 83, 9),
             MessageBoxIcon.Error => Color.FromArgb(185, 28, 28),
-            _ => gold
+            _ => blue
         };
         // Başarı mesajlarında (Kaydedildi., yedek/geri yükleme/pano kopyalandı) vurgu
         // rengi yeşil olur.
@@ -160,12 +160,12 @@ internal static class ModernMesaj
             // also takes focus. A keystroke alone therefore never answers Evet.
             dialog.CancelButton = cancel ?? no;
             dialog.AcceptButton = cancel ?? no;
-            dialog.Shown += (_, _) => (cancel ?? (Control?)no)?.Focus();
+            dialog.Shown += (_, _) => (cancel ?? no).Focus();
             // Closing by any route other than Evet or Hayır returns Cancel, or No when there is no
             // İptal button. YesNo callers only ever get Yes or No.
-            DialogResult xResult = cancel == null ? DialogResult.No : DialogResult.Cancel;
+            DialogResult closeResult = cancel == null ? DialogResult.No : DialogResult.Cancel;
             DialogResult answer = owner == null ? dialog.ShowDialog() : dialog.ShowDialog(owner);
-            return answer == DialogResult.Yes || answer == DialogResult.No ? answer : xResult;
+            return answer == DialogResult.Yes || answer == DialogResult.No ? answer : closeResult;
         }
 
         // Other non-OK sets, such as OKCancel or RetryCancel, go to the standard MessageBox with
