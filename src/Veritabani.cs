@@ -46,8 +46,8 @@ public static class Veritabani
         {
             var di = new DirectoryInfo(klasor);
             var acl = di.GetAccessControl();
-            var yerel = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            acl.AddAccessRule(new FileSystemAccessRule(yerel, FileSystemRights.Modify,
+            var kullanicilar = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            acl.AddAccessRule(new FileSystemAccessRule(kullanicilar, FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
             di.SetAccessControl(acl);
         }
@@ -85,9 +85,9 @@ public static class Veritabani
     {
         // The marker must exist because ReadAllText throws otherwise. Seeding writes "1"; the
         // first call turns it into "2" and returns true, and every later call returns false.
-        bool live = File.ReadAllText(MerkeziKurulumIsareti) == "1";
-        if (live) File.WriteAllText(MerkeziKurulumIsareti, "2");
-        return live;
+        bool ilkDeneme = File.ReadAllText(MerkeziKurulumIsareti) == "1";
+        if (ilkDeneme) File.WriteAllText(MerkeziKurulumIsareti, "2");
+        return ilkDeneme;
     }
     public static void MerkeziIlkKurulumTamamla() => File.Delete(MerkeziKurulumIsareti);
     public static SqliteConnection BaglantiAc()
@@ -136,8 +136,8 @@ public static class Veritabani
                     {
                         // Each class needs its own REAL column in Bolge and Oran; class 7, for
                         // example, gets K7 if it is missing.
-                        bool var = false; using (var cmd = c.CreateCommand()) { cmd.Transaction = tx; cmd.CommandText = "PRAGMA table_info(" + tablo + ")"; using var r = cmd.ExecuteReader(); while (r.Read()) if (r.GetString(1) == "K" + id) var = true; }
-                        if (!var) Run($"ALTER TABLE {tablo} ADD COLUMN K{id} REAL");
+                        bool kolonVar = false; using (var cmd = c.CreateCommand()) { cmd.Transaction = tx; cmd.CommandText = "PRAGMA table_info(" + tablo + ")"; using var r = cmd.ExecuteReader(); while (r.Read()) if (r.GetString(1) == "K" + id) kolonVar = true; }
+                        if (!kolonVar) Run($"ALTER TABLE {tablo} ADD COLUMN K{id} REAL");
                     }
                 }
                 Run("INSERT OR IGNORE INTO MaliyetSinif SELECT Id FROM Sinif");
