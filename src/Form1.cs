@@ -134,10 +134,10 @@ public partial class Form1 : Form
         sidebarBrand.Controls.Add(brandText);
         menu.Controls.Add(sidebarBrand);
 
-        Button data = NavButton("⌂   Ana Sayfa");
-        data.Click += (_, _) => OpenPage();
-        navButtons[-1] = data;
-        menu.Controls.Add(data);
+        Button home = NavButton("⌂   Ana Sayfa");
+        home.Click += (_, _) => OpenPage();
+        navButtons[-1] = home;
+        menu.Controls.Add(home);
         string[] icons = ["▦", "◇", "◷", "▥", "▤", "₺", "▣", "↻", "⚙", "≡", "♙"];
         for (int i = 0; i < titles.Length - 1; i++)
         {
@@ -172,7 +172,7 @@ public partial class Form1 : Form
         }
         menu.SizeChanged += (_, _) => FitMenu();
 
-        Panel footer = new() { Dock = DockStyle.Left, Width = 310, BackColor = navy };
+        Panel sidebar = new() { Dock = DockStyle.Left, Width = 310, BackColor = navy };
         Panel footerBottom = new() { Dock = DockStyle.Bottom, Height = 124, Padding = new Padding(8) };
         Button close = Button("Programı Kapat");
         close.Dock = DockStyle.Bottom;
@@ -205,8 +205,8 @@ public partial class Form1 : Form
         footerBottom.Controls.Add(adminFooterButton);
         footerBottom.Controls.Add(close);
         UpdateAdminFooter();
-        footer.Controls.Add(menu);
-        footer.Controls.Add(footerBottom);
+        sidebar.Controls.Add(menu);
+        sidebar.Controls.Add(footerBottom);
 
         Panel right = new() { Dock = DockStyle.Fill };
         status.Height = Math.Max(38, Font.Height + 14);
@@ -257,7 +257,7 @@ public partial class Form1 : Form
         right.Controls.Add(contentLayout);
 
         Controls.Add(right);
-        Controls.Add(footer);
+        Controls.Add(sidebar);
         KeyPreview = true;
         TextChanged += (_, _) =>
         {
@@ -488,8 +488,7 @@ public partial class Form1 : Form
             grid.Columns["VarsayilanGrup"].DisplayIndex = grid.Columns["Sinif"].DisplayIndex + 1;
             grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
         }
-        bool readOnly = !yetkili;
-        grid.ReadOnly = readOnly;
+        grid.ReadOnly = !yetkili;
         int keys = table == "Maliyet" ? 2 : 1;
         void LockKeys()
         {
@@ -530,10 +529,10 @@ public partial class Form1 : Form
 
                     if (table == "Sinif" || table == "Grup")
                     {
-                        bool type = table == "Sinif";
+                        bool isType = table == "Sinif";
                         if (row.RowState == DataRowState.Deleted)
                         {
-                            if (type)
+                            if (isType)
                             {
                                 command.CommandText = "DELETE FROM Sinif WHERE Id=$id AND Id NOT IN (SELECT Sinif FROM Ayar)";
                                 command.Parameters.AddWithValue("$id", row["Id", DataRowVersion.Original]);
@@ -545,7 +544,7 @@ public partial class Form1 : Form
                             }
                             if (command.ExecuteNonQuery() != 1)
                                 throw new("Aktif yapı türü veya son grup silinemez.");
-                            if (!type)
+                            if (!isType)
                             {
                                 command.CommandText = "DELETE FROM Maliyet WHERE Grup=$id";
                                 command.ExecuteNonQuery();
@@ -567,7 +566,7 @@ public partial class Form1 : Form
                             continue;
                         }
 
-                        if (type)
+                        if (isType)
                         {
                             if (string.IsNullOrWhiteSpace(Convert.ToString(row["Ad"]))
                                 || !decimal.TryParse(Convert.ToString(row["Katsayi"]), out decimal factor)
@@ -581,17 +580,17 @@ public partial class Form1 : Form
 
                         if (row.RowState == DataRowState.Added)
                         {
-                            command.CommandText = type
+                            command.CommandText = isType
                                 ? "INSERT INTO Sinif(Id,Ad,Katsayi) VALUES($id,$ad,$k)"
                                 : "INSERT INTO Grup(Ad) VALUES($ad)";
-                            if (type)
+                            if (isType)
                             {
                                 command.Parameters.AddWithValue("$id", row["Id"]);
                                 command.Parameters.AddWithValue("$k", row["Katsayi"]);
                             }
                             command.Parameters.AddWithValue("$ad", row["Ad"]);
                             command.ExecuteNonQuery();
-                            if (!type)
+                            if (!isType)
                             {
                                 command.CommandText = "INSERT INTO Maliyet(Sinif,Grup,Tutar) SELECT Id,$ad,NULL FROM Sinif";
                                 command.ExecuteNonQuery();
@@ -667,7 +666,7 @@ public partial class Form1 : Form
             }
         }
 
-        void AddBolge(object? x, EventArgs y)
+        void AddBolge(object? sender, EventArgs e)
         {
             if (!VerileriHazirla()) return;
             using Form dialog = new()
@@ -696,7 +695,7 @@ public partial class Form1 : Form
             foreach (DataColumn column in data.Columns) if (column.ColumnName.StartsWith("K")) row[column] = 1d;
             data.Rows.Add(row);
         }
-        void DeleteBolge(object? x, EventArgs y)
+        void DeleteBolge(object? sender, EventArgs e)
         {
             if (!VerileriHazirla()) return;
             if (grid.CurrentRow?.DataBoundItem is not DataRowView view) return;
@@ -711,7 +710,7 @@ public partial class Form1 : Form
             if (ModernMesaj.Show(selected + " silinsin mi?", "Bölge sil", MessageBoxButtons.YesNo, MessageBoxIcon.Question)
                     == DialogResult.Yes) view.Row.Delete();
         }
-        void DeleteCatalogue(object? x, EventArgs y)
+        void DeleteCatalogue(object? sender, EventArgs e)
         {
             if (!VerileriHazirla()) return;
             if (grid.CurrentRow?.DataBoundItem is not DataRowView view) return;
@@ -1025,8 +1024,8 @@ public partial class Form1 : Form
                     Convert.ToDecimal(cost["Tutar"], CultureInfo.InvariantCulture) <= 0)
                     throw new Exception("Seçilen yapı sınıfı / grubu için birim maliyet tanımlanmamış. Birim Maliyetler bölümünden pozitif bir tutar giriniz.");
                 var result = Hesaplama.Hesapla(m2, (int)qty.Value, Convert.ToInt32(type.SelectedValue), group.Text, vat.Checked);
-                projectAmount.Text = result.Item1.ToString("N" + result.Item3) + " TL";
-                receiptAmount.Text = result.Item2.ToString("N" + result.Item3) + " TL";
+                projectAmount.Text = result.matrah.ToString("N" + result.basamak) + " TL";
+                receiptAmount.Text = result.dekont.ToString("N" + result.basamak) + " TL";
                 projectDetail.Text = vat.Checked ? "KDV dahil" : "KDV hariç";
             }
             catch (Exception ex)
@@ -1620,7 +1619,7 @@ public partial class Form1 : Form
                     {
                         try
                         {
-                            row[c + 1] = Hesaplama.Hesapla(area, (int)qty.Value, Convert.ToInt32(type.SelectedValue), codes[c], vat.Checked).Item1;
+                            row[c + 1] = Hesaplama.Hesapla(area, (int)qty.Value, Convert.ToInt32(type.SelectedValue), codes[c], vat.Checked).matrah;
                         }
                         catch (Exception ex)
                         {
@@ -1715,7 +1714,7 @@ public partial class Form1 : Form
                     if (DateTimeOffset.UtcNow >= expiry) { ModernMesaj.Show("Kodun süresi doldu. Yeni talep oluşturun."); return; }
                     if (password.Text.Length < 4 || password.Text != confirm.Text) { ModernMesaj.Show("En az 4 karakter ve eşleşen şifre girin."); return; }
                     using RSA rsa = RSA.Create();
-                    rsa.ImportFromPem("-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA7mEB2pP+DoQ7f3chCk91\nVn9zcdO5PgA2pvNnkpZzYSu2itH+sCbFoeN+zqouJs4rGLBJXPkklX3mhR57xQIY\nLcWDMvKyaKJwlrha/rTeUpr5dLcdDbzyJf5SKPlj0Cim9FeT9zoJdbTLskpKH8EH\nnISVpJwlBiOBYHpQTselXVAwCTNncpspKd/o+lSFkWtCx/tCbDZm8LcflLolzIAf\n4udFdmbbeKJSQpEPXpCwgfS95vPpb3hhUbZMrUl03R9JUuHFk0AVx/+tzxCOKtV2\n76EP2bxRNEVHcz4pQDBkEIEUxWZY0BrStMq+cazdQ4DBoYRLdZxEi/HA9WZtt6Nu\nLucNlEfs6urYD/9edVIGY14/+GVawh8XdffLKEy5ldq3fazu1LhEMHdXa64vwi6O\nXKCcHWhJL4q88FfwfZrMcSwqpJXJZjJ9OE06g5E/ZM2v5S8Dno8+Qktt+PTk1oBR\nz7jdSLUUK4MJs0ZZd10Ydgvc2JDk0lPZjqCKo++i9Ef1AgMBAAE=\n-----END PUBLIC KEY-----");
+                    rsa.ImportFromPem(KurtarmaAnahtari.PublicPem);
                     if (!rsa.VerifyData(Encoding.UTF8.GetBytes(request), Convert.FromBase64String(codeBox.Text.Trim()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) { ModernMesaj.Show("Kurtarma kodu geçersiz."); return; }
                     SifreKaydet(password.Text); yetkili = false; UpdateAdminFooter(); dialog.DialogResult = DialogResult.OK;
                 }
@@ -1757,7 +1756,7 @@ public partial class Form1 : Form
             Margin = new Padding(0, 0, 0, 12) });
         TextBox old = AddTextBox(first && !change ? "Yeni şifre" : "Mevcut şifre");
         TextBox? next = change ? AddTextBox("Yeni şifre") : null;
-        TextBox? confirm = first | change ? AddTextBox("Yeni şifre tekrar") : null;
+        TextBox? confirm = first || change ? AddTextBox("Yeni şifre tekrar") : null;
         CheckBox show = new() { Text = "Şifreyi göster", AutoSize = true };
         panel.Controls.Add(show);
         show.CheckedChanged += (_, _) =>
