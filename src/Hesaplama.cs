@@ -5,11 +5,6 @@
  * amounts rounded, returning the chosen base amount, the receipt amount and the rounding digit
  * count.
  */
-using Microsoft.Data.Sqlite;
-using System.Data.SqlTypes;
-using System.Data.Common;
-using System.Text.Json;
-using ClosedXML.Excel;
 
 namespace QUARITRO;
 
@@ -24,27 +19,27 @@ public static class Hesaplama
         using var db = Veritabani.BaglantiAc();
         // A missing row or NULL throws, so an absent coefficient stops the calculation rather than
         // counting as zero.
-        decimal S(string sql, params (string, object)[] a)
+        decimal Oku(string sql, params (string, object)[] a)
         {
             using var c = db.CreateCommand(); c.CommandText = sql;
             foreach (var x in a) c.Parameters.AddWithValue(x.Item1, x.Item2);
             var v = c.ExecuteScalar(); if (v == null || v == DBNull.Value) throw new InvalidOperationException("Gerekli katsayı veya birim maliyet bulunamadı."); return Convert.ToDecimal(v);
         }
-        decimal maliyet = S("SELECT Tutar FROM Maliyet WHERE Sinif=$s AND Grup=$g", ("$s", sinif), ("$g", grup));
+        decimal maliyet = Oku("SELECT Tutar FROM Maliyet WHERE Sinif=$s AND Grup=$g", ("$s", sinif), ("$g", grup));
         if (maliyet <= 0) throw new InvalidOperationException("Birim maliyet pozitif olmalıdır.");
-        decimal yapi = S("SELECT Katsayi FROM Sinif WHERE Id=$s", ("$s", tur));
+        decimal yapi = Oku("SELECT Katsayi FROM Sinif WHERE Id=$s", ("$s", tur));
         // Takes the row with the smallest Alan at or above the area, else the largest below it:
         // with rows 100 and 200, area 150 picks 200 and area 250 also picks 200; the value is a
         // percentage.
-        decimal oran = S($"SELECT K{sinif} FROM Oran ORDER BY CASE WHEN Alan >= $a THEN 0 ELSE 1 END, CASE WHEN Alan >= $a THEN Alan ELSE -Alan END LIMIT 1", ("$a", (double)alan)) / 100m;
-        decimal mho = S("SELECT MHO FROM Ayar WHERE Id=1"), hiz = S("SELECT Katsayi FROM Hizmet WHERE Ad=(SELECT Hizmet FROM Ayar WHERE Id=1)"), bol = S($"SELECT K{sinif} FROM Bolge WHERE Ad=(SELECT Bolge FROM Ayar WHERE Id=1)");
+        decimal oran = Oku($"SELECT K{sinif} FROM Oran ORDER BY CASE WHEN Alan >= $a THEN 0 ELSE 1 END, CASE WHEN Alan >= $a THEN Alan ELSE -Alan END LIMIT 1", ("$a", (double)alan)) / 100m;
+        decimal mho = Oku("SELECT MHO FROM Ayar WHERE Id=1"), hiz = Oku("SELECT Katsayi FROM Hizmet WHERE Ad=(SELECT Hizmet FROM Ayar WHERE Id=1)"), bol = Oku($"SELECT K{sinif} FROM Bolge WHERE Ad=(SELECT Bolge FROM Ayar WHERE Id=1)");
         if (oran <= 0 || bol <= 0 || yapi <= 0) throw new InvalidOperationException("Katsayılar pozitif olmalıdır.");
         decimal ham = 0;
         // Repetition i uses the coefficient of the largest Miktar not above i: with rows 1→1.0 and
         // 2→0.8, three repetitions give 1.0+0.8+0.8 = 2.6 times the single term.
-        for (int i = 1; i <= miktar; i++) { decimal y = S("SELECT Katsayi FROM Yineleme WHERE Miktar <= $m ORDER BY Miktar DESC LIMIT 1", ("$m", i)); ham += alan * maliyet * yapi * oran * mho * y * hiz * bol; }
-        decimal kdvli = ham * (1m + S("SELECT KDV FROM Ayar WHERE Id=1") / 100m); int bas = (int)S("SELECT Basamak FROM Ayar WHERE Id=1");
+        for (int i = 1; i <= miktar; i++) { decimal y = Oku("SELECT Katsayi FROM Yineleme WHERE Miktar <= $m ORDER BY Miktar DESC LIMIT 1", ("$m", i)); ham += alan * maliyet * yapi * oran * mho * y * hiz * bol; }
+        decimal kdvli = ham * (1m + Oku("SELECT KDV FROM Ayar WHERE Id=1") / 100m); int bas = (int)Oku("SELECT Basamak FROM Ayar WHERE Id=1");
         // The receipt is a percentage of the VAT-inclusive amount whatever the kdv flag.
-        return (Math.Round(kdv ? kdvli : ham, bas), Math.Round(kdvli * S("SELECT Dekont FROM Ayar WHERE Id=1") / 100m, bas), bas);
+        return (Math.Round(kdv ? kdvli : ham, bas), Math.Round(kdvli * Oku("SELECT Dekont FROM Ayar WHERE Id=1") / 100m, bas), bas);
     }
 }
