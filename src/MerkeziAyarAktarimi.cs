@@ -95,9 +95,8 @@ static class MerkeziAyarAktarimi
     {
         using JsonDocument document = await FetchAsync()
             .ConfigureAwait(false);
-        List<Section> all = [.. ImportOrder];
         Stage(document.RootElement.GetProperty("settings"),
-              all.Select(section => section.Table).ToHashSet(),
+              ImportOrder.Select(section => section.Table).ToHashSet(),
               replace: true, preview: false, out _, firstInstall: true);
     }
 
@@ -362,15 +361,13 @@ static class MerkeziAyarAktarimi
     private static HashSet<string> PreviewDependencies(
         JsonElement settings, HashSet<string> selected)
     {
-        string? unused;
-        return Stage(settings, selected, false, true, out unused);
+        return Stage(settings, selected, false, true, out _);
     }
 
     private static string? Apply(JsonElement settings,
                                  HashSet<string> selected, bool replace)
     {
-        string? backup;
-        Stage(settings, selected, replace, false, out backup);
+        Stage(settings, selected, replace, false, out string? backup);
         return backup;
     }
 
@@ -393,14 +390,14 @@ static class MerkeziAyarAktarimi
             // Veritabani.YedekAl must create the draft file, because ReadWrite mode does not
             // create a missing database.
             Veritabani.YedekAl(draft, firstInstall);
-            SqliteConnectionStringBuilder text = new();
-            text.DataSource = draft;
-            text.Mode = SqliteOpenMode.ReadWrite;
+            SqliteConnectionStringBuilder builder = new();
+            builder.DataSource = draft;
+            builder.Mode = SqliteOpenMode.ReadWrite;
             // Without pooling the connection really closes at the end of the using block, so the
             // draft file can be handed to YedekGeriYukle and deleted.
-            text.Pooling = false;
-            text.ForeignKeys = false;
-            using (SqliteConnection db = new(text.ToString()))
+            builder.Pooling = false;
+            builder.ForeignKeys = false;
+            using (SqliteConnection db = new(builder.ToString()))
             {
                 db.Open();
                 using SqliteTransaction tx = db.BeginTransaction();

@@ -101,7 +101,7 @@ internal static class MerkeziAyarIstegi
         string token = OnlineLisansDepo.AnahtarGetir();
         string device = Lisans.Cihaz();
 
-        // 1) Bekleyen istek var mı? (yoksa ardından yyükleme yapılmaz = trafik artmaz)
+        // Bekleyen istek var mı? (yoksa ardından yükleme yapılmaz = trafik artmaz)
         using (HttpResponseMessage poll = await SendAsync(new
         {
             action = "pull_poll",
