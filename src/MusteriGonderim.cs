@@ -57,21 +57,21 @@ internal sealed class MusteriGonderim : IDisposable
                 // failure throws and is retried a minute later like any other error.
                 byte[] raw = ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser);
                 using JsonDocument doc = JsonDocument.Parse(raw);
-                JsonElement d = doc.RootElement;
-                if (d.GetProperty("device").GetString() != Lisans.Cihaz()) break; // başka cihazın kaydı
+                JsonElement record = doc.RootElement;
+                if (record.GetProperty("device").GetString() != Lisans.Cihaz()) break; // başka cihazın kaydı
                 if (NetworkInterface.GetIsNetworkAvailable()) // çevrimdışıysa daha sonra dene
                 {
                     Dictionary<string, object?> payload = new();
                     // A missing key makes GetProperty throw, which ends this pass and retries
                     // after a minute.
                     foreach (string key in new[] { "request_id", "product", "device", "company", "contact", "phone", "email", "location" })
-                        payload[key] = d.GetProperty(key).GetString();
-                    using RegistryKey? t = Registry.CurrentUser.OpenSubKey(@"Software\GALNETEC\IMO_V3\Trial");
+                        payload[key] = record.GetProperty(key).GetString();
+                    using RegistryKey? trial = Registry.CurrentUser.OpenSubKey(@"Software\GALNETEC\IMO_V3\Trial");
                     // The trial start is sent only when the registry device matches and Start
                     // parses to a tick count within DateTime's range. The ticks are read as UTC,
                     // so 621355968000000000 gives a demo_start of 0.
-                    if (t != null && t.GetValue("Device") as string == Lisans.Cihaz()
-                        && long.TryParse(t.GetValue("Start") as string, out long start) && start > 0 && start <= DateTime.MaxValue.Ticks)
+                    if (trial != null && trial.GetValue("Device") as string == Lisans.Cihaz()
+                        && long.TryParse(trial.GetValue("Start") as string, out long start) && start > 0 && start <= DateTime.MaxValue.Ticks)
                     {
                         payload["demo_start"] = new DateTimeOffset(new DateTime(start, DateTimeKind.Utc)).ToUnixTimeSeconds();
                         // mode is sent only together with demo_start.
@@ -81,25 +81,25 @@ internal sealed class MusteriGonderim : IDisposable
                     using HttpResponseMessage response = await http.PostAsync(Sunucu.Adres("https://lisans.example/musteri_api.php"), content, ct);
                     if (response.IsSuccessStatusCode)
                     {
-                        using JsonDocument r = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+                        using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
                         // A success body counts as delivered only when its status is "received". A
                         // missing status throws, and any other value falls through to the
                         // one-minute wait.
-                        if (r.RootElement.GetProperty("status").GetString() == "received")
+                        if (reply.RootElement.GetProperty("status").GetString() == "received")
                         {
                             JsonObject updated = JsonNode.Parse(raw)!.AsObject();
                             updated["sent"] = true;
                             // Writing to a uniquely named temporary file and then moving it over
                             // the record means an interrupted write leaves the old record in
                             // place. finally removes the temporary file if Move did not run.
-                            string rt = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                            string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
                             try
                             {
-                                File.WriteAllBytes(rt, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(updated), null, DataProtectionScope.CurrentUser));
-                                File.Move(rt, file, overwrite: true);
+                                File.WriteAllBytes(temp, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(updated), null, DataProtectionScope.CurrentUser));
+                                File.Move(temp, file, overwrite: true);
                                 break;
                             }
-                            finally { if (File.Exists(rt)) File.Delete(rt); }
+                            finally { if (File.Exists(temp)) File.Delete(temp); }
                         }
                     }
                     // 400 veya 409: kayıt kabul edilmiyor, yeniden denenmez.
