@@ -3,9 +3,9 @@
  * save it writes them as JSON, together with the device id and a 32-hex request id, encrypted for
  * the current user to a fixed file under local application data. Tamamla skips the dialog when a
  * valid registration already exists, unless it is called in correction mode. In that mode it
- * preloads the stored fields and keeps the old request id. The local functions L, F and Alan
- * capture the brand panel and the field grid, and Temizle and EpostaGecerli clean and check input
- * before anything is written.
+ * preloads the stored fields and keeps the old request id. The local functions MarkaEtiketi,
+ * TamSatir and Alan capture the brand panel and the field grid, and Temizle and EpostaGecerli
+ * clean and check input before anything is written.
  */
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -40,13 +40,13 @@ mevcutNo=MusteriKimligi.KayitNo();if(mevcutNo.Length==0)mevcutNo=null;
 var navy=Color.FromArgb(18,39,68);var blue=Color.FromArgb(37,99,235);var gray=Color.FromArgb(91,107,128);
 var f=new Form{Text="GALNETEC - İlk Kurulum",StartPosition=FormStartPosition.CenterScreen,ClientSize=new Size(900,610),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,AutoScaleMode=AutoScaleMode.Font,Font=new Font("Segoe UI",10F),BackColor=Color.White};
 // Declared outside the try so the local functions below can capture them; both are assigned before
-// any L, F or Alan call.
-Panel brand;TableLayoutPanel p;
+// any MarkaEtiketi, TamSatir or Alan call.
+Panel brand;TableLayoutPanel izgara;
 try{
 // A fixed 250-pixel brand strip on the left, with the form grid taking the remaining width.
-var nt=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=Padding.Empty};
-nt.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,250F));
-nt.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));
+var duzen=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=Padding.Empty};
+duzen.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,250F));
+duzen.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));
 brand=new Panel{Dock=DockStyle.Fill,BackColor=navy,Margin=Padding.Empty};
 var logo=new PictureBox{Location=new Point(24,28),Size=new Size(76,76),SizeMode=PictureBoxSizeMode.Zoom};
 // Image.FromStream ties the image to its stream, so it is copied into a standalone Bitmap before
@@ -55,18 +55,18 @@ using(var shared=typeof(MusteriIlkKurulum).Assembly.GetManifestResourceStream("G
 // The copied bitmap is disposed with the PictureBox; without the resource the box is dropped and a
 // text label stands in.
 if(logo.Image!=null){brand.Controls.Add(logo);logo.Disposed+=(_,_)=>logo.Image?.Dispose();}
-else{logo.Dispose();L("SB",28,76,32F,Color.White,FontStyle.Bold);}
-L("GALNETEC",125,32,16F,Color.White,FontStyle.Bold);L("İMO PROJE V3.0",160,32,13F,Color.FromArgb(147,197,253),FontStyle.Bold);L("İLK KURULUM",240,28,10F,Color.FromArgb(147,197,253),FontStyle.Bold);
-L("Müşteri bilgilerinizi tanımlayarak başlayın.",276,90,16F,Color.White);
-L("TEKNİK DESTEK",485,24,9F,Color.FromArgb(147,197,253),FontStyle.Bold);L("0212 555 01 00\nwww.destek-merkezi.example",514,60,10F,Color.White);
-nt.Controls.Add(brand,0,0);
-p=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=8,Padding=new Padding(30,24,30,20),Margin=Padding.Empty,BackColor=Color.White};
-p.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50F));p.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50F));
+else{logo.Dispose();MarkaEtiketi("SB",28,76,32F,Color.White,FontStyle.Bold);}
+MarkaEtiketi("GALNETEC",125,32,16F,Color.White,FontStyle.Bold);MarkaEtiketi("İMO PROJE V3.0",160,32,13F,Color.FromArgb(147,197,253),FontStyle.Bold);MarkaEtiketi("İLK KURULUM",240,28,10F,Color.FromArgb(147,197,253),FontStyle.Bold);
+MarkaEtiketi("Müşteri bilgilerinizi tanımlayarak başlayın.",276,90,16F,Color.White);
+MarkaEtiketi("TEKNİK DESTEK",485,24,9F,Color.FromArgb(147,197,253),FontStyle.Bold);MarkaEtiketi("0212 555 01 00\nwww.destek-merkezi.example",514,60,10F,Color.White);
+duzen.Controls.Add(brand,0,0);
+izgara=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=8,Padding=new Padding(30,24,30,20),Margin=Padding.Empty,BackColor=Color.White};
+izgara.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50F));izgara.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50F));
 // The four 78-pixel rows (rows 2 to 5, fields and device) fit the 25-pixel caption, the 39-pixel
 // frame and the 8-pixel bottom margin that Alan builds.
-foreach(var hh in new[]{40,52,78,78,78,78,64,54})p.RowStyles.Add(new RowStyle(SizeType.Absolute,hh));
-F(new Label{Text="Müşteri bilgileri",Font=new Font("Segoe UI",23F,FontStyle.Bold),ForeColor=navy,Dock=DockStyle.Fill,Margin=Padding.Empty},0);
-F(new Label{Text="Lisans ve teknik destek için iletişim bilgilerinizi giriniz.\nBilgiler internet bağlantısı olduğunda merkezi kayıt sistemine gönderilir.",ForeColor=gray,Dock=DockStyle.Fill,Margin=new Padding(0,4,0,0)},1);
+foreach(var yukseklik in new[]{40,52,78,78,78,78,64,54})izgara.RowStyles.Add(new RowStyle(SizeType.Absolute,yukseklik));
+TamSatir(new Label{Text="Müşteri bilgileri",Font=new Font("Segoe UI",23F,FontStyle.Bold),ForeColor=navy,Dock=DockStyle.Fill,Margin=Padding.Empty},0);
+TamSatir(new Label{Text="Lisans ve teknik destek için iletişim bilgilerinizi giriniz.\nBilgiler internet bağlantısı olduğunda merkezi kayıt sistemine gönderilir.",ForeColor=gray,Dock=DockStyle.Fill,Margin=new Padding(0,4,0,0)},1);
 var firma=Alan("Firma / Kurum *",2,0,150,"Firma veya kurum adı",true);
 var kisi=Alan("Yetkili kişi *",3,0,120,"Adı soyadı");
 var tel=Alan("Telefon *",3,1,30,"05XX XXX XX XX");
@@ -84,13 +84,13 @@ if(duzelt)f.Text="GALNETEC - Müşteri Bilgilerini Düzelt";
 f.Shown+=(_,_)=>{if(hataliAlan!=null&&alanlar.TryGetValue(hataliAlan,out var tb)){tb.Focus();tb.SelectAll();}};
 // Display only: on save the device value is read again from Lisans.Cihaz(), not from this box.
 var cihaz=Alan("Cihaz kimliği · Otomatik",5,0,128,"",true,true);cihaz.Text=Lisans.Cihaz();cihaz.Font=new Font("Consolas",9F);cihaz.TabStop=false;
-F(new Label{Text="* Zorunlu alanlar. Müşteri kaydı lisans aktivasyonu değildir.\nMevcut deneme ve lisans kuralları değişmez.",Dock=DockStyle.Fill,ForeColor=gray,Margin=new Padding(0,4,0,0)},6);
+TamSatir(new Label{Text="* Zorunlu alanlar. Müşteri kaydı lisans aktivasyonu değildir.\nMevcut deneme ve lisans kuralları değişmez.",Dock=DockStyle.Fill,ForeColor=gray,Margin=new Padding(0,4,0,0)},6);
 var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false,Margin=Padding.Empty};
 var save=new Button{Text="Kaydet ve Devam Et",Width=220,Height=42,BackColor=blue,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",11F,FontStyle.Bold),Cursor=Cursors.Hand};save.FlatAppearance.BorderSize=0;
 var cancel=new Button{Text="İptal",Width=100,Height=42,DialogResult=DialogResult.Cancel,BackColor=Color.White,ForeColor=navy,FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand};cancel.FlatAppearance.BorderColor=Color.FromArgb(211,220,232);
-buttons.Controls.Add(save);buttons.Controls.Add(cancel);F(buttons,7);
+buttons.Controls.Add(save);buttons.Controls.Add(cancel);TamSatir(buttons,7);
 // Enter triggers save; Esc or İptal closes with DialogResult.Cancel.
-nt.Controls.Add(p,1,0);f.Controls.Add(nt);f.AcceptButton=save;f.CancelButton=cancel;
+duzen.Controls.Add(izgara,1,0);f.Controls.Add(duzen);f.AcceptButton=save;f.CancelButton=cancel;
 if(hataliAlan==null)f.Shown+=(_,_)=>firma.Focus();
 save.Click+=(_,_)=>{
 // Writes the cleaned text back into each box, so "Acme\r\nLtd" becomes "Acme Ltd" before
@@ -125,12 +125,12 @@ finally{f.Dispose();}
 // Gives "" when no record was loaded or the key is absent.
 string Deger(string ad)=>mevcut?[ad]?.GetValue<string>()??"";
 // Fixed x 24 and width 202 keep every brand label inside the 250-pixel strip.
-Label L(string text,int y,int height,float size,Color color,FontStyle style=FontStyle.Regular){
+Label MarkaEtiketi(string text,int y,int height,float size,Color color,FontStyle style=FontStyle.Regular){
 var l=new Label{Text=text,Location=new Point(24,y),Size=new Size(202,height),Font=new Font("Segoe UI",size,style),ForeColor=color};
 brand.Controls.Add(l);return l;
 }
 // Puts a control in column 0 of the row, spanning both columns.
-void F(Control x,int row){p.Controls.Add(x,0,row);p.SetColumnSpan(x,2);}
+void TamSatir(Control x,int row){izgara.Controls.Add(x,0,row);izgara.SetColumnSpan(x,2);}
 // Builds a caption over a borderless TextBox in a framed panel and returns the TextBox. Narrow
 // cells get an 8-pixel right gap, and wide ones span both columns without it.
 TextBox Alan(string label,int row,int col,int max,string hint,bool wide=false,bool readOnly=false){
@@ -142,8 +142,8 @@ var t=new TextBox{Dock=DockStyle.Fill,BorderStyle=BorderStyle.None,BackColor=fra
 frame.Paint+=(_,e)=>{using var pen=new Pen(t.Focused?blue:Color.FromArgb(211,220,232));e.Graphics.DrawRectangle(pen,0,0,frame.Width-1,frame.Height-1);};
 // Forces a repaint so the border colour follows focus.
 t.Enter+=(_,_)=>frame.Invalidate();t.Leave+=(_,_)=>frame.Invalidate();
-frame.Controls.Add(t);box.Controls.Add(frame);box.Controls.Add(cap);p.Controls.Add(box,col,row);
-if(wide)p.SetColumnSpan(box,2);return t;
+frame.Controls.Add(t);box.Controls.Add(frame);box.Controls.Add(cap);izgara.Controls.Add(box,col,row);
+if(wide)izgara.SetColumnSpan(box,2);return t;
 }
 }
 /// <summary>
